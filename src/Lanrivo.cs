@@ -57,7 +57,6 @@ namespace LANRIVO
 		/// </summary>
 		public void Cycle() {
 			
-			this.isRunning = true;
 			this.isCyclic = true;
 			this.turnOnCyclic = false;
 
@@ -102,6 +101,8 @@ namespace LANRIVO
 				// Returns true from here on, once the port is open.
 				this.Reset();
 
+				// Set before the thread starts, so a Close right after Open still stops it.
+				this.isRunning = true;
 				this.thread = new Thread(this.Cycle);
 				this.thread.Start();
 			} catch (Exception e1) {
@@ -149,7 +150,8 @@ namespace LANRIVO
 			//
 			this.thread.Join();
 
-			port.Close();
+			lock (port)
+				port.Close();
 
 			port.DataReceived -= ComDataReceived;
 			port.ErrorReceived -= ComErrorReceived;
@@ -165,7 +167,9 @@ namespace LANRIVO
 				return;
 			var sp = (SerialPort)sender;
 
-			while (sp.BytesToRead > 0) {
+			// Close() takes the same lock, so the port is never closed in the middle of a read.
+			lock (sp)
+			while (sp.IsOpen && sp.BytesToRead > 0) {
 				byte[] buf = new byte[sp.BytesToRead];
 				int count = sp.Read(buf, 0, buf.Length);
 
