@@ -23,15 +23,15 @@ namespace LANRIVO.Tests
                 var lanrivo = new Lanrivo(new List<ILogger> { new DiskLogger(), new ConsoleLogger() });
                 var changes = new List<string>();
                 lanrivo.Changed += (sender, val) => { lock (changes) changes.Add($"{val} after {lanrivo.Val()}"); };
-                Func<int, Func<bool>> changed = count => () => { lock (changes) return changes.Count == count; };
+                Func<int, Func<bool>> changedTo = val => () => { lock (changes) return changes.Count > 0 && changes[^1].StartsWith($"{val} "); };
 
                 Assert.True(lanrivo.Open(6, 9600));
-                Meter.WaitFor(changed(1));
+                Meter.WaitFor(changedTo(0));
                 lanrivo.Write("P000042");
-                Meter.WaitFor(changed(2));
+                Meter.WaitFor(changedTo(42));
                 lanrivo.Write("P000042");
                 lanrivo.Write("P000007", false);
-                Meter.WaitFor(changed(3));
+                Meter.WaitFor(changedTo(7));
                 Assert.Equal(new[] { "0 after -999999", "42 after 0", "7 after 42" }, changes);
                 Assert.Equal(7, lanrivo.Val());
                 Assert.StartsWith("lastVal = 7 on ", lanrivo.FormatedVal());
@@ -46,7 +46,7 @@ namespace LANRIVO.Tests
                 }
                 Assert.True(lanrivo.Open(6, 9600));
                 lanrivo.Write("P000009");
-                Meter.WaitFor(changed(4));
+                Meter.WaitFor(changedTo(9));
                 lanrivo.Close();
                 Assert.False(lanrivo.Open(8, 9600));
             }

@@ -54,6 +54,7 @@ namespace LANRIVO.Tests
         {
             process.Kill();
             process.WaitForExit();
+            Directory.Delete(Folder, true);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -9,7 +10,7 @@ namespace LANRIVO.Tests
     /// <summary>
     /// The built program in a terminal of its own (script), in the meter's folder.
     /// </summary>
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         private readonly Meter meter = new Meter(5);
         private readonly Process program;
@@ -17,7 +18,7 @@ namespace LANRIVO.Tests
 
         public ProgramTests()
         {
-            var dll = Path.Combine(System.AppContext.BaseDirectory, "Program.dll");
+            var dll = Path.Combine(AppContext.BaseDirectory, "Program.dll");
             program = meter.Start("script", $"-qfec \"dotnet {dll}\" /dev/null");
             Task.Run(() =>
             {
@@ -46,6 +47,11 @@ namespace LANRIVO.Tests
             Step("", "press any key to exit app");
             Step("x", "");
             Assert.True(program.WaitForExit(30000));
+        }
+
+        public void Dispose()
+        {
+            program.Kill(true);
             meter.Dispose();
         }
 
@@ -70,13 +76,11 @@ namespace LANRIVO.Tests
 
         [Theory]
         [InlineData("x", "choosed exit", false)]
-        [InlineData("0|0\r|9600\r", "baud=9600", false)]
-        [InlineData("0|8\r|9600\r|A|N", "port 'COM8'", true)]
+        [InlineData("00\r9600\r", "baud=9600", false)]
+        [InlineData("08\r9600\rAN", "port 'COM8'", true)]
         public void OpensNothingOnAMistake(string keys, string shown, bool tried)
         {
-            foreach (var key in keys.Split('|'))
-                Step(key, "");
-            Step("", shown);
+            Step(keys, shown);
             Exit();
             Assert.Equal(tried, Output().Contains("opening port"));
             Assert.DoesNotContain("opened", Output());
