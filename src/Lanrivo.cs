@@ -32,6 +32,7 @@ namespace LANRIVO
 		private byte[] buffer = new byte[8];
 		private int bufferpos = 0;
 		private DateTime preDT = DateTime.Now;
+		private DateTime requestDT = DateTime.Now;
 		/// <summary>
 		/// Decoded values are never negative, so the first valid reply always raises Changed.
 		/// </summary>
@@ -52,8 +53,9 @@ namespace LANRIVO
 
 		/// <summary>
 		/// Polling loop: sends "S" only while isCyclic is set, then waits for a full eight-byte
-		/// reply to set it again, so only one request is outstanding. Exceptions are swallowed to
-		/// keep polling alive.
+		/// reply to set it again, so only one request is outstanding. A request left with no reply
+		/// for a second, lost or never sent, is sent again. Exceptions are swallowed to keep
+		/// polling alive.
 		/// </summary>
 		public void Cycle() {
 			
@@ -63,10 +65,11 @@ namespace LANRIVO
 			while (this.isRunning) {
 				try {
 					Thread.Sleep(10);
-					if (this.isCyclic) {
+					if (this.isCyclic || (this.turnOnCyclic && DateTime.Now - requestDT > TimeSpan.FromSeconds(1))) {
 						if (port != null && port.IsOpen) {
 							this.isCyclic = false;
 							this.turnOnCyclic = true;
+							requestDT = DateTime.Now;
 							// Not logged, so polling does not flood the log.
 							Write("S", false);
 						}
@@ -148,7 +151,8 @@ namespace LANRIVO
 			//
 			// Wait until thread ends
 			//
-			this.thread.Join();
+			// thread is null until an Open succeeds.
+			this.thread?.Join();
 
 			lock (port)
 				port.Close();
@@ -175,9 +179,11 @@ namespace LANRIVO
 
 				for (int i = 0; i < count; i++) {
 					buffer[bufferpos++] = buf[i];
-					if (bufferpos == 8) {
-						// A valid reply ends in CR LF.
-						if (buffer[6] == 13 && buffer[7] == 10) {
+					// A reply ends at its eighth byte or at an earlier LF, which no digit value is, so
+					// the framing recovers after a lost or extra byte.
+					if (bufferpos == 8 || buf[i] == 10) {
+						// A valid reply is eight bytes ending in CR LF.
+						if (bufferpos == 8 && buffer[6] == 13 && buffer[7] == 10) {
 							// Each byte is a decimal digit by raw value: bytes 0,0,1,2,3,4 give
 							// 1234.
 							int val = buffer[5] + (buffer[4] * 10) + (buffer[3] * 100) + (buffer[2] * 1000) + (buffer[1] * 10000) + (buffer[0] * 100000);
@@ -195,7 +201,7 @@ namespace LANRIVO
 
 						bufferpos = 0;
 
-						// Re-arm polling after any complete reply, valid or not.
+						// Re-arm polling after any reply that ended, valid or not.
 						if (this.turnOnCyclic) {
 							this.turnOnCyclic = false;
 							this.isCyclic = true;

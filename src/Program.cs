@@ -44,14 +44,13 @@ namespace LANRIVO
                     message = Console.ReadLine();
                     Logger.Log("COM" + message);
                     Console.WriteLine("COM" + message);
-                    // int.Parse throws on text that is not a whole number. This runs before the
-                    // try block below, so its handler does not catch it.
-                    portnum = int.Parse(message);
+                    // Text that is not a whole number leaves the value at 0, so nothing is opened.
+                    int.TryParse(message, out portnum);
                     Console.WriteLine("zadaj baud(a potom enter)");
                     message = Console.ReadLine();
                     Logger.Log("baud=" + message);
                     Console.WriteLine("baud=" + message);
-                    baud = int.Parse(message);
+                    int.TryParse(message, out baud);
                     break;
                 case '1':
                     message = "choosed 1 - COM1:1200 baud";
@@ -288,7 +287,7 @@ namespace LANRIVO
                     Logger.Log(message);
                     Console.WriteLine(message);
                     // Reached only when nothing above threw. An exception skips straight to the
-                    // catch, which logs only the exception message.
+                    // catch, which logs only the exception message, and the finally closes the port.
                     _serialPort.Close();
                     message = "closed";
                     Logger.Log(message);
@@ -302,6 +301,7 @@ namespace LANRIVO
                 }
                 finally
                 {
+                    _serialPort?.Close();
                     // Logged whenever a port was attempted, whether it closed normally or failed.
                     Logger.Log("app exit");
                 }
@@ -317,8 +317,8 @@ namespace LANRIVO
         /// </summary>
         static void _serialPort_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
         {
-            Console.Write(string.Format("e:{0}", e != null ? e.ToString() : "null"));
-            Logger.Log(string.Format("e:{0}", e != null ? e.ToString() : "null"));
+            Console.Write(string.Format("e:{0}", e != null ? e.EventType.ToString() : "null"));
+            Logger.Log(string.Format("e:{0}", e != null ? e.EventType.ToString() : "null"));
         }
 
         /// <summary>

@@ -1,12 +1,14 @@
 // Stand-in length meter, not part of the product: opens a pseudo-terminal, links its slave as
 // ./COM<n> in the current folder and answers the meter's commands. R sets the value to 0, P and
 // six digits set it, S replies with the value's six digits as raw values 0-9 then 13 10; any other
-// letter is taken with no reply. Every command is printed.
+// letter is taken with no reply. Every command is printed. A line of byte values on standard input
+// ("0 0 13") is sent once in place of the next reply to S, as a line that drops or adds bytes would.
 using System;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 
 namespace Stubs
 {
@@ -25,6 +27,8 @@ namespace Stubs
         [DllImport("libc")] static extern nint read(int fd, byte[] buffer, nint count);
         [DllImport("libc")] static extern nint write(int fd, byte[] buffer, nint count);
 
+        static byte[] nextReply;
+
         static void Main(string[] args)
         {
             var link = args.Length > 0 ? args[0] : "COM1";
@@ -41,6 +45,13 @@ namespace Stubs
             File.Delete(link);
             File.CreateSymbolicLink(link, slavePath);
             Console.WriteLine($"meter on {link} ({slavePath})");
+
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                    nextReply = Array.ConvertAll(line.Split(' ', StringSplitOptions.RemoveEmptyEntries), byte.Parse);
+            }) { IsBackground = true }.Start();
 
             int value = 0;
             var pending = "";
@@ -67,6 +78,7 @@ namespace Stubs
                             reply[i] = (byte)(digits[i] - '0');
                         reply[6] = 13;
                         reply[7] = 10;
+                        reply = Interlocked.Exchange(ref nextReply, null) ?? reply;
                         write(master, reply, reply.Length);
                     }
                 }

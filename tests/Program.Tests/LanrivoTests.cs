@@ -36,6 +36,19 @@ namespace LANRIVO.Tests
                 Assert.Equal(7, lanrivo.Val());
                 Assert.StartsWith("lastVal = 7 on ", lanrivo.FormatedVal());
 
+                // A reply cut short, then one with a byte too many: polling goes on and the
+                // framing recovers.
+                Func<int> mishmashes = () => meter.Log().Split("data format mishmash").Length - 1;
+                meter.NextReply("0 0 0");
+                Meter.WaitFor(() => mishmashes() > 0);
+                lanrivo.Write("P000005");
+                Meter.WaitFor(changedTo(5));
+                var seen = mishmashes();
+                meter.NextReply("5 0 0 0 0 0 0 13 10");
+                Meter.WaitFor(() => mishmashes() > seen);
+                lanrivo.Write("P000006");
+                Meter.WaitFor(changedTo(6));
+
                 Assert.False(lanrivo.Open(6, 9600));
                 lanrivo.Close();
                 // A Close right after Open must stop the polling thread all the same.

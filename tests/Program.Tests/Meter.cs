@@ -35,6 +35,15 @@ namespace LANRIVO.Tests
             return Process.Start(info);
         }
 
+        /// <summary>
+        /// The meter sends these byte values in place of its next reply to S.
+        /// </summary>
+        public void NextReply(string bytes)
+        {
+            process.StandardInput.WriteLine(bytes);
+            process.StandardInput.Flush();
+        }
+
         public string Log()
         {
             return File.ReadAllText(Path.Combine(Folder, "log.txt"));

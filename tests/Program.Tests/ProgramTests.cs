@@ -77,6 +77,7 @@ namespace LANRIVO.Tests
         [Theory]
         [InlineData("x", "choosed exit", false)]
         [InlineData("00\r9600\r", "baud=9600", false)]
+        [InlineData("0x\r\r", "baud=", false)]
         [InlineData("08\r9600\rAN", "port 'COM8'", true)]
         public void OpensNothingOnAMistake(string keys, string shown, bool tried)
         {
