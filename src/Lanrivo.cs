@@ -89,7 +89,7 @@ namespace LANRIVO
 			}
 
 			try {
-				port = new SerialPort(($"COM{com}"), baud, Parity.None, 8, StopBits.One);
+				port = new SerialPort($"COM{com}", baud, Parity.None, 8, StopBits.One);
 				port.RtsEnable = false;
 				port.DtrEnable = true;
 				port.ReadTimeout = -1;
@@ -196,7 +196,7 @@ namespace LANRIVO
 								preval = val;
 							}
 						} else {
-							Log($"data format mishmash");
+							Log("data format mishmash");
 						}
 
 						bufferpos = 0;

@@ -9,7 +9,7 @@ namespace LANRIVO.Logging.Console
     public class ConsoleLogger: ILogger
     {
         public void Log(string msg) {
-            System.Console.WriteLine(($"{DateTime.Now.ToString()} {msg}"));
+            System.Console.WriteLine($"{DateTime.Now.ToString()} {msg}");
         }
     }
 }

@@ -10,7 +10,7 @@ namespace LANRIVO.Logging.Disk
     {
         public void Log(string msg) {
             using (StreamWriter w = new StreamWriter("log.txt", true)) {
-                w.WriteLine(($"{DateTime.Now.ToString()} {msg}"));
+                w.WriteLine($"{DateTime.Now.ToString()} {msg}");
             }
         }
     }
