@@ -92,8 +92,8 @@ namespace LANRIVO
 				port = new SerialPort($"COM{com}", baud, Parity.None, 8, StopBits.One);
 				port.RtsEnable = false;
 				port.DtrEnable = true;
-				port.ReadTimeout = -1;
-				port.WriteTimeout = -1;
+				port.ReadTimeout = SerialPort.InfiniteTimeout;
+				port.WriteTimeout = SerialPort.InfiniteTimeout;
 				// Handlers are attached before Open so no early data or error is missed.
 				port.DataReceived += ComDataReceived;
 				port.ErrorReceived += ComErrorReceived;

@@ -134,10 +134,10 @@ namespace LANRIVO
                     key = Console.ReadKey();
                     Console.WriteLine("");
                     _serialPort.DtrEnable = key.KeyChar == 'A' || key.KeyChar == 'a';
-                    // -1 is SerialPort.InfiniteTimeout, so Write blocks until the data is accepted
+                    // With InfiniteTimeout, Write blocks until the data is accepted
                     // and never times out.
-                    _serialPort.ReadTimeout = -1;
-                    _serialPort.WriteTimeout = -1;
+                    _serialPort.ReadTimeout = SerialPort.InfiniteTimeout;
+                    _serialPort.WriteTimeout = SerialPort.InfiniteTimeout;
                     // Both handlers are attached before Open so that they are in place for the
                     // first bytes the port delivers.
                     _serialPort.DataReceived += _serialPort_DataReceived;
