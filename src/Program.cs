@@ -179,62 +179,62 @@ namespace LANRIVO
                             // upper-case letter, whatever case was typed.
                             case 'R':
                             case 'r':
-                                Logger.Log(string.Format("R"));
-                                Console.WriteLine(string.Format("R"));
+                                Logger.Log("R");
+                                Console.WriteLine("R");
                                 _serialPort.Write("R");
                                 break;
                             case 'T':
                             case 't':
-                                Logger.Log(string.Format("T"));
-                                Console.WriteLine(string.Format("T"));
+                                Logger.Log("T");
+                                Console.WriteLine("T");
                                 _serialPort.Write("T");
                                 break;
                             case 'D':
                             case 'd':
-                                Logger.Log(string.Format("D"));
-                                Console.WriteLine(string.Format("D"));
+                                Logger.Log("D");
+                                Console.WriteLine("D");
                                 _serialPort.Write("D");
                                 break;
                             case 'V':
                             case 'v':
-                                Logger.Log(string.Format("V"));
-                                Console.WriteLine(string.Format("V"));
+                                Logger.Log("V");
+                                Console.WriteLine("V");
                                 _serialPort.Write("V");
                                 break;
                             case 'Z':
                             case 'z':
-                                Logger.Log(string.Format("Z"));
-                                Console.WriteLine(string.Format("Z"));
+                                Logger.Log("Z");
+                                Console.WriteLine("Z");
                                 _serialPort.Write("Z");
                                 break;
                             case 'A':
                             case 'a':
-                                Logger.Log(string.Format("A"));
-                                Console.WriteLine(string.Format("A"));
+                                Logger.Log("A");
+                                Console.WriteLine("A");
                                 _serialPort.Write("A");
                                 break;
                             case 'K':
                             case 'k':
-                                Logger.Log(string.Format("K"));
-                                Console.WriteLine(string.Format("K"));
+                                Logger.Log("K");
+                                Console.WriteLine("K");
                                 _serialPort.Write("K");
                                 break;
                             case 'E':
                             case 'e':
-                                Logger.Log(string.Format("E"));
-                                Console.WriteLine(string.Format("E"));
+                                Logger.Log("E");
+                                Console.WriteLine("E");
                                 _serialPort.Write("E");
                                 break;
                             case 'M':
                             case 'm':
-                                Logger.Log(string.Format("M"));
-                                Console.WriteLine(string.Format("M"));
+                                Logger.Log("M");
+                                Console.WriteLine("M");
                                 _serialPort.Write("M");
                                 break;
                             case 'P':
                             case 'p':
-                                Logger.Log(string.Format("P"));
-                                Console.WriteLine(string.Format("P"));
+                                Logger.Log("P");
+                                Console.WriteLine("P");
                                 Console.WriteLine("zadajte hodnotu(max 6 cislic a potom stlac):");
                                 message = Console.ReadLine();
                                 // ReadLine returns null only when console input has reached its
@@ -259,27 +259,27 @@ namespace LANRIVO
                                 break;
                             case 'S':
                             case 's':
-                                Logger.Log(string.Format("S"));
-                                Console.WriteLine(string.Format("S"));
+                                Logger.Log("S");
+                                Console.WriteLine("S");
                                 _serialPort.Write("S");
                                 break;
                             case 'C':
                             case 'c':
-                                Logger.Log(string.Format("C"));
-                                Console.WriteLine(string.Format("C"));
+                                Logger.Log("C");
+                                Console.WriteLine("C");
                                 _serialPort.Write("C");
                                 break;
                             case 'I':
                             case 'i':
-                                Logger.Log(string.Format("I"));
-                                Console.WriteLine(string.Format("I"));
+                                Logger.Log("I");
+                                Console.WriteLine("I");
                                 _serialPort.Write("I");
                                 break;
                             case 'Q':
                             case 'q':
                                 _continue = false;
-                                Logger.Log(string.Format("quit"));
-                                Console.Write(string.Format("quit"));
+                                Logger.Log("quit");
+                                Console.Write("quit");
                                 break;
                         }
                     }
